@@ -1,0 +1,9 @@
+namespace System.ComponentModel.DataAnnotations
+{
+    /// <summary>
+    /// Empty type in the DataAnnotations namespace.
+    /// </summary>
+    public class ValidationResult
+    {
+    }
+}
