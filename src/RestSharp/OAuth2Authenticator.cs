@@ -1,3 +1,5 @@
+using RestSharp.Authenticators;
+
 namespace RestSharp
 {
 	/// <summary>

@@ -19,6 +19,7 @@ using AutoMergePlugin.ElectronicSignatureServices;
 using DocuSign.eSign.Extension;
 using System.Security.Cryptography;
 using System.ServiceModel;
+using Money = Microsoft.Xrm.Sdk.Money;
 
 namespace AutoMergePlugin.DocuSign
 {
@@ -190,7 +191,7 @@ namespace AutoMergePlugin.DocuSign
                     debugger?.Information("ServerAdress:" + serveraddress);
 
                 conf = new Configuration();
-                ApiClient apiClient = new ApiClient(conf, serveraddress);
+                ApiClient apiClient = new ApiClient(serveraddress);
                 conf.ApiClient = apiClient;
 
                 if (conf.DefaultHeader == null || !conf.DefaultHeader.ContainsKey("X-DocuSign-Authentication"))
@@ -239,7 +240,7 @@ namespace AutoMergePlugin.DocuSign
                         AccountId = acct.AccountId;
                         serveraddress = (acct.BaseUrl.Split(splitter, StringSplitOptions.RemoveEmptyEntries))[0];
 
-                        apiClient = new ApiClient(conf, serveraddress);
+                        apiClient = new ApiClient(serveraddress);
                         conf.ApiClient = apiClient;
                         break;
                     }

@@ -1,14 +1,10 @@
-using Education.Consortia.Entities;
-using LawServices.LawEntities;
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using ALVORIA.CrmDataProvider.PerfectCoding;
-using AutoMergePlugin.HelloSignServices;
 using Microsoft.Xrm.Sdk.Messages;
-using AutoMergePlugin.DocuSignServices;
 
 namespace AutoMergePlugin.ElectronicSignatureServices
 {

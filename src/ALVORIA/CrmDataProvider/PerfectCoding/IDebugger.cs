@@ -66,6 +66,12 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
         // nested debugging
 
         /// <summary>
+        /// Zum starten des "Memberstacks", named by the calling method
+        /// </summary>
+        /// <returns></returns>
+        IDebugger StartMemberDebugging();
+
+        /// <summary>
         /// Zum starten des "Memberstacks"
         /// </summary>
         /// <param name="inMemberName">MemberName</param>

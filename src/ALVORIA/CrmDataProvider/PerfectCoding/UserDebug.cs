@@ -64,10 +64,11 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
         /// </summary>
         internal void DebugMethodStart(string inOptionalMethodName, string inMessage)
         {
-            // This index counts the wrapper calls between here and the frame that gets named.
+            // This index counts the wrapper calls between here and the frame that gets named:
+            // StartMemberDebuggingLine, StartMemberDebuggingInternal and StartMemberDebugging.
             // Adding or removing a wrapper in that chain, or JIT inlining, changes which method's
             // name is used.
-            int currFrame = 3;
+            int currFrame = 4;
             System.Reflection.MethodBase method = null;
             System.Diagnostics.StackTrace st = null;
             string methodHeader = "";
@@ -81,7 +82,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
             {
                 //get the name of the method from the stack
                 st = new StackTrace();
-                currFrame = 3;
+                currFrame = 4;
                 method = st.GetFrame(currFrame).GetMethod();
                 string methodName = method.Name;
                 string aspectMethodName = "";
@@ -116,7 +117,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
             if (Debugger.FullStackTrace == true)
             {
                 // The listing starts one frame past the named frame. Example: with a depth of 5,
-                // frames 4 to 8 are listed, fewer if the stack is shorter.
+                // frames 5 to 9 are listed, fewer if the stack is shorter.
                 currFrame = currFrame + 1;
                 int maxDepth;
                 maxDepth = currFrame + Debugger.StackTraceLogDepth;
@@ -480,6 +481,14 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
         #endregion
 
         #region Method (with name) Debugging
+
+        /// <summary>
+        /// Include this next method in every method to be tracked, named by the caller's [MethodName]
+        /// </summary>
+        public IDebugger StartMemberDebugging()
+        {
+            return StartMemberDebuggingInternal(null, null);
+        }
 
         /// <summary>
         /// Include this next method in every method to be tracked
