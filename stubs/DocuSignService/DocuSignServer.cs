@@ -34,6 +34,7 @@ namespace DocuSignService
         public Account AddAccount(string accountId, string name)
         {
             var account = new Account { AccountId = accountId, Name = name };
+            account.Settings.AccountName = name;
             Accounts.Add(account);
             return account;
         }
