@@ -171,8 +171,9 @@ namespace DocuSignService
                     Json(context, account.Settings);
                     return;
                 case "GET users/{}/settings":
-                    Found(account.FindUser(rest[1]), "USER_DOES_NOT_EXIST_IN_SYSTEM", "The user does not exist.");
-                    Json(context, new UserSettingsInformation { CanSendEnvelope = account.FindUser(rest[1]).PermissionProfileId == "1" ? "true" : "false" });
+                    User settingsUser = Found(account.FindUser(rest[1]), "USER_DOES_NOT_EXIST_IN_SYSTEM", "The user does not exist.");
+                    string canSend = account.PermissionProfiles[settingsUser.PermissionProfileId].Settings.AllowEnvelopeSending;
+                    Json(context, new UserSettingsInformation { CanSendEnvelope = canSend });
                     return;
                 case "GET users":
                     string email = request.QueryString["email"];

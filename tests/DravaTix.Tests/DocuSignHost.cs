@@ -53,7 +53,7 @@ namespace DravaTix.Tests
 
             TempId = Service.Create(new Entity("alvoria_belmetixtemp")
             {
-                ["alvoria_documentproperty"] = "<Properties><WordMailMergeSubjectValue>Contract</WordMailMergeSubjectValue><DocuSign1>"
+                ["alvoria_documentproperty"] = "<Properties><WordMailMergeSubjectValue>Service contract</WordMailMergeSubjectValue><DocuSign1>"
                     + anchors + "</DocuSign1></Properties>"
             });
             Service.Create(new Entity("annotation")

@@ -38,6 +38,7 @@ namespace DravaTix.Tests
                 Assert.Equal("Contract.txt", document.Name);
                 Assert.StartsWith("Please sign: <<Sig1>>", Encoding.UTF8.GetString(document.Bytes));
                 Assert.Equal(new[] { "jane@example.com", "john@example.com" }, envelope.Recipients.Signers.Select(s => s.Email));
+                Assert.Equal("Service contract", envelope.Recipients.Signers[0].EmailNotification.EmailSubject);
                 var tabs = envelope.Recipients.Signers[0].Tabs;
                 Assert.Equal("<<Sig1>>", Assert.Single(tabs.SignHereTabs).AnchorString);
                 Assert.Equal("1.234,50", Assert.Single(tabs.TextTabs).Value);
@@ -71,6 +72,24 @@ namespace DravaTix.Tests
                 var error = Assert.Throws<InvalidPluginExecutionException>(() => host.Run(new UpdateEnvelope(), UpdateInputs(host, host.Draft())));
                 Assert.StartsWith("Update-Error:DS_JSONERROR", error.Message);
                 Assert.Contains("ANCHOR_TAB_STRING_NOT_FOUND", error.Message);
+            }
+
+            // Of the payment tabs of several payment fields only the last one stays.
+            const string payments = ",paysum|Total|||||||1|0||||||[A]|||||||1|Fee,paysum|Extra|||||||1|0||||||[B]|||||||1|Extra fee";
+            using (var host = new DocuSignHost(document: "<<Total>> <<Extra>>", anchors: payments))
+            {
+                var envelope = host.Draft();
+                host.Run(new UpdateEnvelope(), UpdateInputs(host, envelope));
+                var formulas = envelope.Recipients.Signers[0].Tabs.FormulaTabs;
+                Assert.Equal(new[] { "Total", "Extra", "payment" }, formulas.Select(f => f.TabLabel));
+                Assert.Equal("([Extra]) * 100", formulas[2].Formula);
+            }
+
+            // Names and e-mail addresses must pair up.
+            using (var host = new DocuSignHost("Jane Doe|John Roe", "jane@example.com"))
+            {
+                var error = Assert.Throws<InvalidPluginExecutionException>(() => host.Run(new UpdateEnvelope(), UpdateInputs(host, host.Draft())));
+                Assert.Contains("There is a difference between the number of Names and the number of E-Mail addresses", error.Message);
             }
 
             // An e-mail address the service refuses, and an unknown envelope.
@@ -283,6 +302,24 @@ namespace DravaTix.Tests
         }
 
         [Fact]
+        public void ActivateDebugging_TracesStepMembersByMethodName()
+        {
+            using (var host = new DocuSignHost())
+            {
+                var inputs = UpdateInputs(host, host.Draft());
+                inputs["DebugActive"] = true;
+                host.Run(new UpdateEnvelope(), inputs);
+
+                Assert.NotNull(Traced(host, "UpdateEnvelope: activate Debugging"));
+                Assert.NotNull(Traced(host, "|StartBlock__|ReadFromWorkingItem"));
+                Assert.NotNull(Traced(host, "|StartBlock__|CreateConnection"));
+                Assert.NotNull(Traced(host, "|EndBlock____|CreateConnection|FINISH CreateConnection"));
+                Assert.NotNull(Traced(host, "|Information_|LoadAnchorText|AnchortText:"));
+                Assert.Null(Traced(host, "|StartBlock__|StartMemberDebugging"));
+            }
+        }
+
+        [Fact]
         public void Tracing_Rules()
         {
             // A send-on-behalf-of user that may not send: the retry without it and its permission profile.
@@ -297,21 +334,6 @@ namespace DravaTix.Tests
                 Assert.NotNull(Traced(host, "|ReadDocuSignInfos|try again without sobo user"));
                 Assert.NotNull(Traced(host, "Issue found: AllowEnvelopeSending = false"));
                 Assert.Contains("permission Infos: 2", Traced(host, "DocuSign Infos:"));
-            }
-
-            // "Activate Debugging" traces each member of the step, named by its [MethodName].
-            using (var host = new DocuSignHost())
-            {
-                var inputs = UpdateInputs(host, host.Draft());
-                inputs["DebugActive"] = true;
-                host.Run(new UpdateEnvelope(), inputs);
-
-                Assert.NotNull(Traced(host, "UpdateEnvelope: activate Debugging"));
-                Assert.NotNull(Traced(host, "|StartBlock__|ReadFromWorkingItem"));
-                Assert.NotNull(Traced(host, "|StartBlock__|CreateConnection"));
-                Assert.NotNull(Traced(host, "|EndBlock____|CreateConnection|FINISH CreateConnection"));
-                Assert.NotNull(Traced(host, "|Information_|LoadAnchorText|AnchortText:"));
-                Assert.Null(Traced(host, "|StartBlock__|StartMemberDebugging"));
             }
 
             // The Debug settings key switches debugging on too, and errors are traced.
