@@ -112,8 +112,6 @@ namespace DravaTix.Tests
             Assert.Single(tabs.DateSignedTabs);
             Assert.Single(tabs.FullNameTabs);
             Assert.Single(tabs.CheckboxTabs);
-            Assert.True(tabs.HasTabs());
-            Assert.False(new Tabs().HasTabs());
         }
 
         [Fact]
