@@ -18,25 +18,25 @@ namespace CrmHost
         public int WorkflowMode { get; set; }
         public IWorkflowContext ParentContext { get; set; }
         public int Mode { get; set; }
-        public int IsolationMode { get; set; } = 2;
-        public int Depth { get; set; } = 1;
-        public string MessageName { get; set; } = "Update";
-        public string SecondaryEntityName { get; set; } = "none";
+        public int IsolationMode { get; set; }
+        public int Depth { get; set; }
+        public string MessageName { get; set; }
+        public string SecondaryEntityName { get; set; }
         public ParameterCollection InputParameters { get; } = new ParameterCollection();
         public ParameterCollection OutputParameters { get; } = new ParameterCollection();
         public ParameterCollection SharedVariables { get; } = new ParameterCollection();
         public Guid BusinessUnitId { get; set; }
         public Guid OrganizationId { get; set; }
-        public string OrganizationName { get; set; } = "org";
+        public string OrganizationName { get; set; }
         public EntityImageCollection PreEntityImages { get; } = new EntityImageCollection();
         public EntityImageCollection PostEntityImages { get; } = new EntityImageCollection();
         public EntityReference OwningExtension { get; set; }
-        public Guid CorrelationId { get; set; } = Guid.NewGuid();
+        public Guid CorrelationId { get; set; }
         public bool IsExecutingOffline { get; set; }
         public bool IsOfflinePlayback { get; set; }
         public bool IsInTransaction { get; set; }
-        public Guid OperationId { get; set; } = Guid.NewGuid();
-        public DateTime OperationCreatedOn { get; set; } = DateTime.UtcNow;
-        public Guid? RequestId { get; set; } = Guid.NewGuid();
+        public Guid OperationId { get; set; }
+        public DateTime OperationCreatedOn { get; set; }
+        public Guid? RequestId { get; set; }
     }
 }
