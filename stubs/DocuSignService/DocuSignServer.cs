@@ -110,12 +110,6 @@ namespace DocuSignService
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
 
-            if (path.Length == 3 && path[0] == "signing")
-            {
-                Write(context.Response, 200, "Signing of envelope " + path[1] + " by recipient " + path[2], "text/plain");
-                return;
-            }
-
             if (path.Length < 2 || path[0] != "restapi")
                 throw new ServiceError(404, "INVALID_REQUEST_PARAMETER", "The URL " + request.Url.AbsolutePath + " is not known.");
 
@@ -159,8 +153,6 @@ namespace DocuSignService
 
             if (path.Length < 5 || path[1] != "v2.1" || path[2] != "accounts")
                 throw new ServiceError(404, "INVALID_REQUEST_PARAMETER", "The URL " + request.Url.AbsolutePath + " is not known.");
-            if (path[3] != account.AccountId)
-                throw new ServiceError(400, "USER_LACKS_MEMBERSHIP", "The UserID does not have a valid membership in this Account.");
 
             string[] rest = path.Skip(4).ToArray();
             string route = method + " " + string.Join("/", rest.Select((p, i) => i % 2 == 1 && rest[0] != "settings" ? "{}" : p));
@@ -307,8 +299,6 @@ namespace DocuSignService
 
             var recipients = definition.Recipients ?? new Recipients();
             var all = (recipients.Signers ?? new List<Signer>()).Cast<object>().Concat(recipients.InPersonSigners ?? new List<InPersonSigner>()).ToList();
-            if (envelope.Status == "sent" && (envelope.Documents.Count == 0 || all.Count == 0))
-                throw new ServiceError(400, "ENVELOPE_IS_INCOMPLETE", "The Envelope is not Complete. A Complete Envelope Requires Documents, Recipients, Tabs, and a Subject Line.");
 
             foreach (object recipient in all)
             {
