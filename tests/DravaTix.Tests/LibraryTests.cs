@@ -1,17 +1,20 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using AutoMergePlugin.Common;
 using DocuSign.eSign.Extension;
 using DocuSign.eSign.Model;
 using DocxCreator.MergeFields;
+using RestSharp;
 using Xunit;
 
 namespace DravaTix.Tests
 {
     /// <summary>
-    /// The library jobs that need no host: multipart XML, the password encryption and the
-    /// DocuSign anchors turned into tabs.
+    /// The library jobs that need no host: multipart XML, the password encryption, the
+    /// DocuSign anchors turned into tabs and the RestSharp authenticators.
     /// </summary>
     public class LibraryTests
     {
@@ -151,6 +154,29 @@ namespace DravaTix.Tests
             Assert.Equal(new[] { "yes", "no" }, answer.Radios.Select(r => r.Value));
             Assert.Equal("<<No>>", answer.Radios[1].AnchorString);
             Assert.Equal("RBGroup000", tabs.RadioGroupTabs[1].GroupName);
+        }
+
+        [Fact]
+        public void Authenticators_AddBasicHeaderUnlessPresentAndSetNtlmCredentials()
+        {
+            var client = new RestClient();
+            var request = new RestRequest();
+            new HttpBasicAuthenticator("alice", "s3cret").Authenticate(client, request);
+            var header = Assert.Single(request.Parameters);
+            Assert.Equal("Authorization", header.Name);
+            Assert.Equal(ParameterType.HttpHeader, header.Type);
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:s3cret")), header.Value);
+
+            var own = new RestRequest();
+            own.AddHeader("authorization", "Bearer token");
+            new HttpBasicAuthenticator("alice", "s3cret").Authenticate(client, own);
+            Assert.Equal("Bearer token", Assert.Single(own.Parameters).Value);
+
+            var ntlm = new RestRequest();
+            new NtlmAuthenticator("carol", "pw").Authenticate(client, ntlm);
+            NetworkCredential credential = ntlm.Credentials.GetCredential(new Uri("http://localhost/"), "NTLM");
+            Assert.Equal("carol", credential.UserName);
+            Assert.Equal("pw", credential.Password);
         }
     }
 }
