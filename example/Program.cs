@@ -70,7 +70,7 @@ namespace Example
                     ["docusign_docusignuserid"] = sender.UserId
                 });
                 service.Create(new Entity("organization") { ["localeid"] = 1031 });
-                service.Create(new Entity("usersettings") { ["localeid"] = 1033 });
+                service.Create(new Entity("usersettings") { ["localeid"] = 1033, ["systemuserid"] = userId });
                 service.EntityTypeCodes[1] = "account";
 
                 Guid accountId = service.Create(new Entity("account") { ["name"] = "Example Customer" });

@@ -27,7 +27,7 @@ namespace DravaTix.Tests
             : base("alvoria_automergeworkingitems")
         {
             Account = DocuSign.AddAccount("1001", "Test Account");
-            Sender = Account.AddUser("api@example.com", "p@ss", "API User");
+            Sender = Account.AddUser("api@example.com", "p@ss\"w\\rd", "API User");
             SendOnBehalfOf = Account.AddUser("sender@example.com", "other", "Sales Sender", !senderMayNotSend);
 
             string key = new CryptoKey(Aes.Create()).GenerateNewKey();

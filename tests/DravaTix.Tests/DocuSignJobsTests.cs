@@ -48,8 +48,8 @@ namespace DravaTix.Tests
     
 
         private const string InPersonSigning = "<Signing><Subject>Sign in person</Subject><Signees>"
-            + "<Signee><Name>Jane Doe</Name><Email>jane@example.com</Email><InPerson>true</InPerson></Signee>"
-            + "<Signee><Name>John Roe</Name><Email>john@example.com</Email></Signee></Signees></Signing>";
+            + "<Signee><Name>Jane Doe</Name><Email>jane@example.com</Email></Signee>"
+            + "<Signee><Name>John Roe</Name><Email>john@example.com</Email><InPerson>true</InPerson></Signee></Signees></Signing>";
 
         [Fact]
         public void UpdateEnvelope_Rules()
@@ -156,7 +156,8 @@ namespace DravaTix.Tests
                 var envelope = host.Draft();
                 host.Run(new UpdateEnvelope(), UpdateInputs(host, envelope));
                 host.Service.Create(new Entity("organization") { ["localeid"] = 1031 });
-                host.Service.Create(new Entity("usersettings") { ["localeid"] = 1033 });
+                host.Service.Create(new Entity("usersettings") { ["localeid"] = 1031, ["systemuserid"] = Guid.NewGuid() });
+                host.Service.Create(new Entity("usersettings") { ["localeid"] = 1033, ["systemuserid"] = host.UserId });
 
                 // "CRM" takes the organization's culture, "USER" the user's, in which the text is no number.
                 Assert.Equal(1234.5m, host.Run(new GetFieldValue(), FieldInputs(envelope, "Amount", "CRM"))["ValueDecimal"]);
@@ -275,6 +276,32 @@ namespace DravaTix.Tests
         }
     
 
+        [Fact]
+        public void Send_Rules()
+        {
+            using (var host = new DocuSignHost())
+            {
+                Guid accountId = host.Service.Create(new Entity("account"));
+                ALVORIA.CrmDataProvider.PerfectCoding.Debugger.ThrowOnException = false;
+
+                // A CRM user without a DocuSign user sends nothing, not even as the system account.
+                var stranger = new AutoMergePlugin.DocuSign.PluginData(host.Service) { UserId = Guid.NewGuid() };
+                var core = new AutoMergePlugin.DocuSign.DocuSignCore(stranger, "account", accountId.ToString(), null, "Jane Doe", "jane@example.com");
+                Assert.Throws<Exception>(() => core.Send(host.TempId.ToString()));
+                Assert.Empty(host.Account.Envelopes);
+
+                // A sign link that fails after sending still leaves the post and the status row.
+                string twoInPerson = InPersonSigning.Replace("john@example.com", "jane@example.com");
+                var pluginData = new AutoMergePlugin.DocuSign.PluginData(host.Service) { UserId = host.UserId };
+                core = new AutoMergePlugin.DocuSign.DocuSignCore(pluginData, "account", accountId.ToString(), null, twoInPerson, null);
+                string envelopeId = core.Send(host.TempId.ToString());
+
+                Assert.Equal("sent", host.Account.Envelopes[envelopeId].Status);
+                Assert.Single(host.Service.RetrieveMultiple(new QueryExpression("post")).Entities);
+                Assert.Single(host.Service.RetrieveMultiple(new QueryExpression("docusign_status")).Entities);
+            }
+        }
+
         private static string Traced(Host host, string text)
         {
             return host.Tracing.Lines.FirstOrDefault(l => l.Contains(text));
@@ -316,6 +343,7 @@ namespace DravaTix.Tests
                 Assert.NotNull(Traced(host, "|EndBlock____|CreateConnection|FINISH CreateConnection"));
                 Assert.NotNull(Traced(host, "|Information_|LoadAnchorText|AnchortText:"));
                 Assert.Null(Traced(host, "|StartBlock__|StartMemberDebugging"));
+                Assert.NotNull(Traced(host, "|StartBlock__|LoadSigners |LoadSigners|"));
             }
         }
 

@@ -60,6 +60,8 @@ namespace DravaTix.Tests
             again.Init(key);
             Assert.Equal("s3cret-Password", again.Decrypt(encrypted));
 
+            Assert.Equal("Pässwört-Ñ", again.Decrypt(crypto.Encrypt("Pässwört-Ñ")));
+
             var other = new Crypto(Aes.Create());
             other.Init(new CryptoKey(Aes.Create()).GenerateNewKey());
             Assert.NotEqual("s3cret-Password", other.Decrypt(encrypted));
@@ -109,12 +111,17 @@ namespace DravaTix.Tests
             Assert.Equal("<<Amount>>", number.AnchorString);
 
             var note = Assert.Single(tabs.NoteTabs);
-            Assert.Equal("\\\\*Remark", note.TabLabel);
+            Assert.Equal("\\*Remark", note.TabLabel);
             Assert.Equal("Hello" + Environment.NewLine + "World", note.Value);
 
             Assert.Single(tabs.DateSignedTabs);
             Assert.Single(tabs.FullNameTabs);
             Assert.Single(tabs.CheckboxTabs);
+
+            // A doubled dot stands for the decimal mark in positions and sizes.
+            var placed = Assert.Single(AddAnchors("text|Box|||||||1|0||||||v|10..6|20|100..5|30").TextTabs);
+            Assert.Equal("11", placed.XPosition);
+            Assert.Equal("100", placed.Width);
         }
 
         [Fact]

@@ -110,6 +110,20 @@ namespace DravaTix.Tests
             Assert.Equal(3, calls.Count);
             Assert.StartsWith("Error while executing Action.", error.Message);
 
+            // A step instance that runs for another workflow meanwhile keeps each run's own service.
+            var step = new StartDocuSignAction();
+            var other = new Host();
+            var otherCalls = AddAction(other, "DravaTixAction_account", "dravatix_SendAccount");
+            host = new Host();
+            calls = AddAction(host, "DravaTixAction_account", "dravatix_SendAccount", r =>
+            {
+                other.Run(step, Url("https://org/main.aspx?etn=account&id=" + accountId));
+                return new Exception("Timeout");
+            });
+            Assert.Throws<InvalidPluginExecutionException>(() => host.Run(step, Url("https://org/main.aspx?etn=account&id=" + accountId)));
+            Assert.Equal(3, calls.Count);
+            Assert.Equal(3, otherCalls.Count);
+
             // An inactive action is not found, and a URL without an entity is refused.
             host = new Host();
             host.Service.Create(new Entity("workflow") { ["name"] = "DravaTixAction_account" });

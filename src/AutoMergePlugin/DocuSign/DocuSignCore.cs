@@ -19,6 +19,7 @@ using AutoMergePlugin.ElectronicSignatureServices;
 using DocuSign.eSign.Extension;
 using System.Security.Cryptography;
 using System.ServiceModel;
+using Newtonsoft.Json;
 using Money = Microsoft.Xrm.Sdk.Money;
 
 namespace AutoMergePlugin.DocuSign
@@ -200,7 +201,7 @@ namespace AutoMergePlugin.DocuSign
                     // here so the optional branches below can close it and add a key. The header
                     // ends up as {"Username":"…", "Password":"…",
                     // "IntegratorKey":"…","SendOnBehalfOf":"…"}.
-                    var json = $"{{\"Username\":\"{AccountMailAdress}\", \"Password\":\"{AccountPassword}\"," +
+                    var json = $"{{\"Username\":{JsonConvert.ToString(AccountMailAdress)}, \"Password\":{JsonConvert.ToString(AccountPassword)}," +
                         $" \"IntegratorKey\":\"{IntegratorKey}";
 
                     // NoSOBO, or an empty id for the chosen option, leaves SendOnBehalfOf out
@@ -1388,7 +1389,17 @@ namespace AutoMergePlugin.DocuSign
 
                 if (envelopeRes != null && inPersonRequired)
                 {
-                    GetSignLinks(envelopeRes.EnvelopeId, enDef);
+                    // The envelope is sent already, so a failed sign link is only logged and the
+                    // post and status row below are still written.
+                    try
+                    {
+                        GetSignLinks(envelopeRes.EnvelopeId, enDef);
+                    }
+                    catch (Exception ex2)
+                    {
+                        if (Debugger.DebuggingIsActive)
+                            debugger?.Information("creating the sign links failed: " + ex2.Message);
+                    }
                 }
 
                 if (envelopeRes != null)
@@ -1888,7 +1899,9 @@ namespace AutoMergePlugin.DocuSign
                     debugger.LastException = ex;
                 }
 
-                if (Debugger.ThrowOnException)
+                // Without the user's send-on-behalf-of ids the login would act as the system
+                // account, so settings that did not load are thrown whatever ThrowOnException says.
+                if (Debugger.ThrowOnException || !DocuUserSettingsLoaded)
                     throw ex;
 
                 if (Debugger.DebuggingIsActive)
@@ -2167,7 +2180,7 @@ namespace AutoMergePlugin.DocuSign
                 dsStatus.Attributes.Add("docusign_returnurlbase", serverUrl);
                 dsStatus.Attributes.Add("docusign_transactionaction", new OptionSetValue(506100002));
                 dsStatus.Attributes.Add("docusign_laststatuscheck", System.DateTime.Now);
-                string TimeStampUTC = System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
+                string TimeStampUTC = System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
                 dsStatus.Attributes.Add("docusign_laststatuschecktimestamp", TimeStampUTC);
 
                 // The lookup name is derived from the entity. For example "account" gives

@@ -126,7 +126,7 @@ namespace AutoMergePlugin.ElectronicSignatureServices
                         // element and applied to every signer; bool.Parse throws on any text other
                         // than "true" or "false" (case-insensitive, surrounding whitespace
                         // allowed).
-                        string _inPerson = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("InPerson")?.InnerText).FirstOrDefault();
+                        string _inPerson = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("InPerson")?.InnerText).FirstOrDefault(x => x != null);
                         if (!string.IsNullOrEmpty(_inPerson))
                         {
                             if (Debugger.DebuggingIsActive && pDebug != null)
@@ -200,10 +200,10 @@ namespace AutoMergePlugin.ElectronicSignatureServices
                             // Host name and e-mail each come from the first signee that carries
                             // the element, so they may come from different signees; both may be
                             // absent, but not just one of them.
-                            this.inPersonHostName = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("HostName")?.InnerText).FirstOrDefault();
+                            this.inPersonHostName = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("HostName")?.InnerText).FirstOrDefault(x => x != null);
                             if (Debugger.DebuggingIsActive && pDebug != null)
                                 pDebug.Information("inPersonHostName:" + this.inPersonHostName);
-                            this.inPersonHostEmail = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("HostEmail")?.InnerText).FirstOrDefault();
+                            this.inPersonHostEmail = xml_signers.Cast<XmlNode>().Select(x => x.SelectSingleNode("HostEmail")?.InnerText).FirstOrDefault(x => x != null);
                             if (Debugger.DebuggingIsActive && pDebug != null)
                                 pDebug.Information("inPersonHostEmail:" + this.inPersonHostEmail);
                             if ((!string.IsNullOrEmpty(this.inPersonHostName) && string.IsNullOrEmpty(this.inPersonHostEmail)) ||

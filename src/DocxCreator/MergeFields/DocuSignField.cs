@@ -219,8 +219,8 @@ namespace DocxCreator.MergeFields
                 value = GetTagPart(cCTagPart);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    // some vendors use .. instead of , to sepearate the decimal
-                    value = value.Replace("..", ","); 
+                    // some vendors use .. or , instead of . to sepearate the decimal
+                    value = value.Replace("..", ".").Replace(",", ".");
                     return Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 }
             }

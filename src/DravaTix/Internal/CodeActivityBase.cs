@@ -39,7 +39,7 @@ namespace DravaTix.Internal
         private IWorkflowContext context;
         private CodeActivityContext executionContext;
         /// <summary>
-        /// The cultures are cached per instance after the first successful lookup. Fallback
+        /// The cultures are cached per run after the first successful lookup. Fallback
         /// defaults are not cached for the organization culture.
         /// </summary>
         private System.Globalization.CultureInfo crmOrganizationCulture = null;
@@ -158,7 +158,7 @@ namespace DravaTix.Internal
 
 
         /// <summary>
-        /// Queries usersettings under the service's user and falls back to the organization culture
+        /// Queries the usersettings of the workflow's user and falls back to the organization culture
         /// when there is no service or the lookup fails.
         /// </summary>
         public CultureInfo CRMUserCultureInfo
@@ -173,6 +173,7 @@ namespace DravaTix.Internal
                         {
                             ColumnSet = new ColumnSet(new string[] { "localeid" })
                         };
+                        Quser.Criteria.AddCondition("systemuserid", ConditionOperator.Equal, this.WorkflowContext.UserId);
 
                         var intLocaleId = 1033;
                         if (this.Service != null)
@@ -180,8 +181,7 @@ namespace DravaTix.Internal
                             this.WriteDebug("[CRMUserCultureInfo] execute usersettings request");
                             var org = Service.RetrieveMultiple(Quser);
                             this.WriteDebug("[CRMUserCultureInfo] execute result length: " + org.Entities.Count);
-                            // Takes the first row returned; with no rows this throws and the catch
-                            // below is used.
+                            // With no row for the user this throws and the catch below is used.
                             intLocaleId = (int)org.Entities[0].Attributes["localeid"];
                             this.WriteDebug("[CRMUserCultureInfo] assign UserCulture with " + intLocaleId);
 
@@ -304,30 +304,32 @@ namespace DravaTix.Internal
 
         /// <summary>
         /// Initialize runs outside the try, so its failures skip the timing trace. The finally
-        /// always traces the elapsed time, even when ExecuteInternal throws.
+        /// always traces the elapsed time, even when ExecuteInternal throws. The host may run one
+        /// activity instance for several workflows at once, so each run works on its own copy.
         /// </summary>
         protected override void Execute(CodeActivityContext context)
         {
             var executiontime_start = DateTime.Now;
             var executiontime_forClass = TimeSpan.MinValue;
+            var run = (CodeActivityBase)this.MemberwiseClone();
 
-            this.executionContext = context;
+            run.executionContext = context;
 
             // Initialize the services
-            this.Initialize();
+            run.Initialize();
 
-            this.WriteDebug("Execute-Start");
+            run.WriteDebug("Execute-Start");
 
             try
             {
-                this.ExecuteInternal();
+                run.ExecuteInternal();
             }
             finally
             {
-                if (this.tracingService != null)
+                if (run.tracingService != null)
                 {
                     executiontime_forClass = DateTime.Now.Subtract(executiontime_start);
-                    this.tracingService.Trace(ClassName + ": Finished. Time:" + executiontime_forClass);
+                    run.tracingService.Trace(ClassName + ": Finished. Time:" + executiontime_forClass);
                 }
             }
         }

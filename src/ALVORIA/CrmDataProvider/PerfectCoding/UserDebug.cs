@@ -111,7 +111,8 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
             else
             {
                 MethodName = inOptionalMethodName;
-                MethodHeader = inOptionalMethodName;
+                methodHeader = inOptionalMethodName;
+                MethodHeader = methodHeader;
             }
 
             if (Debugger.FullStackTrace == true)
@@ -342,9 +343,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
             // Line breaks are flattened to '#' so the whole trace stays on one log line.
             debugMsg.Message = msg.Replace("\r\n", "#");
             DebugMsg(debugMsg);
-            // msg still holds the stack-trace text, so the closing line repeats it, with line
-            // breaks intact, in front of the end marker.
-            msg += "EndOfException " + inException.GetType().ToString();
+            msg = "EndOfException " + inException.GetType().ToString();
             debugMsg = DebugLine.New(Debugger.eMsgType.Error, IndentLevel, instanceID, MethodName, callingAssemblyName, ParentTag);
             debugMsg.Message = msg;
 

@@ -132,10 +132,9 @@ namespace DocuSign.eSign.Extension
 
             //Get bytes from encoding
             Encoding.Unicode.GetBytes(data.ToCharArray());
-            var ba = new byte[data.Length];
-            new ASCIIEncoding().GetBytes(data, 0, data.Length, ba, 0);
+            var ba = new UTF8Encoding().GetBytes(data);
 
-            //Convert Ascii to byte and feed to memory stream through Crypto stream
+            //Convert UTF-8 to byte and feed to memory stream through Crypto stream
             using (var encryptor = Algorithm.CreateEncryptor())
             {
                 using (var msEncoder = new MemoryStream(ba))

@@ -1111,9 +1111,7 @@ namespace DocuSign.eSign.Extension
 
             ret.Name = Name;
             ret.RecipientId = RecipientId;
-            // This string literal contains two backslashes followed by an asterisk, unlike the
-            // single-backslash prefix used for the other tab types.
-            ret.TabLabel = "\\\\*" + Name;
+            ret.TabLabel = "\\*" + Name;
             
 
             if ((this.RelativePositionX != null) && (this.RelativePositionY != null))
