@@ -732,6 +732,7 @@ namespace DocxCreator.MergeFields
         {
             int[] useCases = null;
             int indexGroupby = 0;
+            isGroupByCount = false;
             // Group markers are only stripped when "groupby" sits at part 4, 5 or 6, or when the
             // field is a string field; at index 0 it is not treated as a marker at all.
             useCases = new int[] { 4, 5, 6 };
