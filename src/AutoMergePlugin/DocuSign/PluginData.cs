@@ -15,18 +15,18 @@ namespace AutoMergePlugin.DocuSign
     /// </summary>
     public class PluginData : IDebugDataExtensionBase
     {
-        private int i;
+        private int logFileCounter;
         /// <summary>
         /// Created once per instance, so every trace written for this object shares one request id.
         /// </summary>
-        private Guid my = Guid.NewGuid();
-        public int LogFileCounter { get => i; set => i = value; }
+        private Guid localRequestID = Guid.NewGuid();
+        public int LogFileCounter { get => logFileCounter; set => logFileCounter = value; }
         private StringBuilder logs = new StringBuilder();
 
         public StringBuilder DebugMessage => logs;
 
 
-        public Guid LocalRequestID => my;
+        public Guid LocalRequestID => localRequestID;
 
 
         /// <summary>
@@ -197,8 +197,7 @@ namespace AutoMergePlugin.DocuSign
             }
 
             string debuggerMessage = "";
-            Guid? result = new Nullable<Guid>();
-            result = null;
+            Guid? result = null;
             try
             {
                 OrganizationServiceProxy service = this.Service as OrganizationServiceProxy;
