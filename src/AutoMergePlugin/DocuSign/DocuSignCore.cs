@@ -1102,7 +1102,7 @@ namespace AutoMergePlugin.DocuSign
             InPersonSigner signeeIPS = null;
             Signer signeeNP = null;
             Tabs signeeTabs = null;
-            string _singerOrder = null;
+            string _signerOrder = null;
             Boolean isMultiAnchorsNeeded = false;
 
             if (signers != null)
@@ -1137,7 +1137,7 @@ namespace AutoMergePlugin.DocuSign
                             signeeIPS.AccessCode = DocumentAccessCode;
                         }
                     }
-                    _singerOrder = null;
+                    _signerOrder = null;
 
 
                     // The anchor text is a comma-separated list of fields. Each field is itself
@@ -1185,7 +1185,7 @@ namespace AutoMergePlugin.DocuSign
                             // If several anchors of one signer carry an order, the last one read
                             // wins.
                             if (dsField.SigningOrder > 0)
-                                _singerOrder = dsField.SigningOrder.ToString();
+                                _signerOrder = dsField.SigningOrder.ToString();
 
                             if (dsField.FieldType == DSFieldType.PaymentSum)
                             {
@@ -1205,7 +1205,7 @@ namespace AutoMergePlugin.DocuSign
                         signeeNP.Name = rec.Name.Trim();
                         // Without an explicit order, signers route in list order. For example, the
                         // third signer gets "3".
-                        signeeNP.RoutingOrder = (!String.IsNullOrEmpty(_singerOrder)) ? _singerOrder : (index + 1).ToString();
+                        signeeNP.RoutingOrder = (!String.IsNullOrEmpty(_signerOrder)) ? _signerOrder : (index + 1).ToString();
                         signeeNP.RecipientId = (index + 1).ToString();
 
                         if (!String.IsNullOrEmpty(rec.TelNr))
@@ -1991,9 +1991,9 @@ namespace AutoMergePlugin.DocuSign
 
                     // The same stored key is needed to decrypt; a different key gives a different
                     // result.
-                    Crypto wk = new Crypto(new AesManaged());
-                    wk.Init(dsEncryptionKey);
-                    AccountPassword = wk.Decrypt(dsPasswordEncry);
+                    Crypto crypto = new Crypto(new AesManaged());
+                    crypto.Init(dsEncryptionKey);
+                    AccountPassword = crypto.Decrypt(dsPasswordEncry);
 
                     if (Debugger.DebuggingIsActive)
                         debugger?.Information($"AccountPassword: " + (string.IsNullOrEmpty(AccountPassword) ? "<empty>" : "***"));
