@@ -121,9 +121,8 @@ namespace DocxCreator.MergeFields
                 {
                     if (this.Title.EndsWith(oValueText))
                     {
-                        // 7 is the length of "_ovalue", so a title "amount_ovalue" becomes
-                        // "amount".
-                        return Title.Substring(0, Title.Length - 7);
+                        // A title "amount_ovalue" becomes "amount".
+                        return Title.Substring(0, Title.Length - oValueText.Length);
                     }
                     else
                     {
@@ -221,14 +220,14 @@ namespace DocxCreator.MergeFields
 
         public string PromptFormat
         {
-            get { return this.GetTagPart(CCTagPart.HTMLVersion); }
-            set { this.ModifyTag(value, CCTagPart.HTMLVersion); }
+            get { return this.GetTagPart(CCTagPart.PromptFormat); }
+            set { this.ModifyTag(value, CCTagPart.PromptFormat); }
         }
 
         public string PromptType
         {
-            get { return this.GetTagPart(CCTagPart.Table); }
-            set { this.ModifyTag(value, CCTagPart.Table); }
+            get { return this.GetTagPart(CCTagPart.PromptType); }
+            set { this.ModifyTag(value, CCTagPart.PromptType); }
         }
 
         public string Format
@@ -239,8 +238,8 @@ namespace DocxCreator.MergeFields
 
         public string FormatCulture
         {
-            get { return this.GetTagPart(CCTagPart.StaticDocumentEntityType); }
-            set { this.ModifyTag(value, CCTagPart.StaticDocumentEntityType); }
+            get { return this.GetTagPart(CCTagPart.FormatCulture); }
+            set { this.ModifyTag(value, CCTagPart.FormatCulture); }
         }
 
         private bool IsStringField
@@ -708,8 +707,7 @@ namespace DocxCreator.MergeFields
             {
                 if (Title.EndsWith(oValueText))
                 {
-                    // 7 is the length of "_ovalue".
-                    Title = Title.Substring(0, Title.Length - 7);
+                    Title = Title.Substring(0, Title.Length - oValueText.Length);
                 }
                 if (ChangeText)
                 {
@@ -815,7 +813,7 @@ namespace DocxCreator.MergeFields
             {
                 if (string.IsNullOrEmpty(this.FormatCulture))
                 {
-                    this.SetTagPart(null, CCTagPart.StaticDocumentEntityType);
+                    this.SetTagPart(null, CCTagPart.FormatCulture);
                 }
                 if (string.IsNullOrEmpty(this.Format))
                 {
@@ -869,7 +867,7 @@ namespace DocxCreator.MergeFields
         {
             // For example, CreateTagPrefix("account", "contact") gives "veltevik|account|contact|",
             // with an empty kind part still to be filled.
-            return "" + "veltevik|" + ls_addentity + "|" + ls_table + "|";
+            return "veltevik|" + ls_addentity + "|" + ls_table + "|";
         }
     }
 }
